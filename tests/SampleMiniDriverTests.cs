@@ -56,6 +56,12 @@ namespace Company.Product.OemDvrMiniDriver.Tests
             return footage.ToString().TrimEnd().Split('\n').Last();
         }
 
+        private string ControlOk(OemDvrPlaybackFunction function, uint speed)
+        {
+            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(function, speed));
+            return LastFootageLine();
+        }
+
         [Fact]
         public void SupplierIdentityAndKey()
         {
@@ -121,34 +127,28 @@ namespace Company.Product.OemDvrMiniDriver.Tests
             Assert.Equal(OemDvrStatus.OemDvrOk, Play(Operator, OemDvrPlaybackFunction.StartPlaback, "1"));
             Assert.Contains("DVR 127.0.0.1:37777 channel 0 \"Front door\": Stop", footage.ToString());
 
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.PausePlayback, 100));
-            Assert.StartsWith("DVR 127.0.0.1:37778 channel 1 \"Server room\": Pause", LastFootageLine());
+            Assert.StartsWith("DVR 127.0.0.1:37778 channel 1 \"Server room\": Pause", ControlOk(OemDvrPlaybackFunction.PausePlayback, 100));
         }
 
         [Fact]
         public void ControlFootagePausesAndResumesForward()
         {
             Play(Admin, OemDvrPlaybackFunction.StartPlaback, "0");
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.PausePlayback, 100));
-            Assert.Contains("paused", LastFootageLine());
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 100));
-            Assert.Contains(": Open, 2026-12-01 09:59:50 to 2026-12-01 23:59:59, forward, 1x, at", LastFootageLine());
+            Assert.Contains("paused", ControlOk(OemDvrPlaybackFunction.PausePlayback, 100));
+            Assert.Contains(": Open, 2026-12-01 09:59:50 to 2026-12-01 23:59:59, forward, 1x, at", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, 100));
         }
 
         [Fact]
         public void ControlFootageChangesSpeedUpToTheDvrsTop()
         {
             Play(Admin, OemDvrPlaybackFunction.StartPlaback, "0");
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 200));
-            Assert.Contains("Fast", LastFootageLine());
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 50));
-            Assert.Contains("Slow", LastFootageLine());
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 100));
-            Assert.Contains("NormalPlay", LastFootageLine());
+            Assert.Contains("Fast", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, 200));
+            Assert.Contains("Slow", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, 50));
+            Assert.Contains("NormalPlay", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, 100));
 
             foreach (uint speed in new uint[] { 200, 400, 800 })
             {
-                Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, speed));
+                Assert.Contains("Fast", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, speed));
             }
             Assert.Contains("8x", LastFootageLine());
             Assert.Equal(OemDvrStatus.OemDvrFailureFootageSpeedNotSupported, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 1600));
@@ -159,8 +159,7 @@ namespace Company.Product.OemDvrMiniDriver.Tests
         {
             Play(Admin, OemDvrPlaybackFunction.StartPlaback, "0");
             driver.ControlFootage(OemDvrPlaybackFunction.PausePlayback, 100);
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.BackwardPlayback, 100));
-            Assert.Contains(": Open, 2026-12-01 09:59:50 to", LastFootageLine());
+            Assert.Contains(": Open, 2026-12-01 09:59:50 to", ControlOk(OemDvrPlaybackFunction.BackwardPlayback, 100));
             Assert.Contains("backward", LastFootageLine());
         }
 
@@ -168,8 +167,7 @@ namespace Company.Product.OemDvrMiniDriver.Tests
         public void ControlFootageIsDeniedAfterStop()
         {
             Play(Admin, OemDvrPlaybackFunction.StartPlaback, "0");
-            Assert.Equal(OemDvrStatus.OemDvrOk, driver.ControlFootage(OemDvrPlaybackFunction.StopPlayback, 100));
-            Assert.Contains("Stop", LastFootageLine());
+            Assert.Contains("Stop", ControlOk(OemDvrPlaybackFunction.StopPlayback, 100));
             Assert.Equal(OemDvrStatus.OemDvrFailureDenied, driver.ControlFootage(OemDvrPlaybackFunction.ForwardPlayback, 100));
         }
     }
