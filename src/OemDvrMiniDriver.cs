@@ -378,6 +378,16 @@ namespace Company.Product.OemDvrMiniDriver
                                 }
                             }
                         }
+                        else if (lastControlType == OemDvrPlaybackFunction.StartPlaback || lastControlType == OemDvrPlaybackFunction.ForwardPlayback)
+                        {
+                            SDK_Device.GetCurrentTime(ref nowTime, ref startTime, ref endTime);
+                            ret = SDK_Device.PlayBackStart(Convert.ToInt32(selectedItem.DvrCameras[0].CameraId), selectedItem.StartTimeUtc.AddSeconds(-10), nowTime, surface.Handle, 1);
+
+                            if (!ret)
+                            {
+                                lastControlType = OemDvrPlaybackFunction.None;
+                            }
+                        }
                         else if (lastPlaySpeed > speed)
                         {
                             ret = SDK_Device.PlayBackControl(PLAY_CONTROL.Slow);

@@ -155,10 +155,14 @@ namespace Company.Product.OemDvrMiniDriver.Tests
         }
 
         [Fact]
-        public void ControlFootagePlaysBackwardAfterPause()
+        public void ControlFootagePlaysBackwardAfterPauseOrForward()
         {
             Play(Admin, OemDvrPlaybackFunction.StartPlaback, "0");
             driver.ControlFootage(OemDvrPlaybackFunction.PausePlayback, 100);
+            Assert.Contains(": Open, 2026-12-01 09:59:50 to", ControlOk(OemDvrPlaybackFunction.BackwardPlayback, 100));
+            Assert.Contains("backward", LastFootageLine());
+
+            Assert.Contains("forward", ControlOk(OemDvrPlaybackFunction.ForwardPlayback, 100));
             Assert.Contains(": Open, 2026-12-01 09:59:50 to", ControlOk(OemDvrPlaybackFunction.BackwardPlayback, 100));
             Assert.Contains("backward", LastFootageLine());
         }
