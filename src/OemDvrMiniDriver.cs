@@ -559,7 +559,7 @@ namespace Company.Product.OemDvrMiniDriver
         /// <summary>
         /// Get channel name by index
         /// </summary>
-        public bool GetChannelName(int nChannleId, ref string sChannelName)
+        public bool GetChannelName(int nChannelId, ref string sChannelName)
         {        
             bool retStatus = false;
             if (m_nLoginID > 0)
@@ -567,7 +567,7 @@ namespace Company.Product.OemDvrMiniDriver
                 object objChnTitleConfigOut = new object();
                 // The channel title is read through the SDK config call with a 3000 ms timeout. On
                 // failure sChannelName is left unchanged.
-                if (NETClient.NETGetNewDevConfig(m_nLoginID, nChannleId, NETClient.CFG_CMD_CHANNELTITLE, ref objChnTitleConfigOut, typeof(AV_CFG_ChannelName), 0, 3000))
+                if (NETClient.NETGetNewDevConfig(m_nLoginID, nChannelId, NETClient.CFG_CMD_CHANNELTITLE, ref objChnTitleConfigOut, typeof(AV_CFG_ChannelName), 0, 3000))
                 {
                     AV_CFG_ChannelName avChnName = (AV_CFG_ChannelName)objChnTitleConfigOut;
                     sChannelName = NETClient.NETByteArrayToString(avChnName.szName);
