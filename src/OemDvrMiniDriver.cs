@@ -236,11 +236,11 @@ namespace Company.Product.OemDvrMiniDriver
                         {
                             // The end of playback is 23:59:59 on the same calendar day as the
                             // start, so a single request never goes past midnight.
-                            DateTime ytd = new DateTime(pbInfo.StartTimeUtc.Year, pbInfo.StartTimeUtc.Month, pbInfo.StartTimeUtc.Day, 23, 59, 59);
+                            DateTime endOfDay = new DateTime(pbInfo.StartTimeUtc.Year, pbInfo.StartTimeUtc.Month, pbInfo.StartTimeUtc.Day, 23, 59, 59);
                             // The stream starts 10 seconds before the requested time so the event
                             // is not cut off at the first frame. Only the first requested camera
                             // is played, and its CameraId must parse as an int channel index.
-                            ret = SDK_Device.PlayBackStart(Convert.ToInt32(pbInfo.DvrCameras[0].CameraId), pbInfo.StartTimeUtc.AddSeconds(-10), ytd, pbSurface.Handle, 0);
+                            ret = SDK_Device.PlayBackStart(Convert.ToInt32(pbInfo.DvrCameras[0].CameraId), pbInfo.StartTimeUtc.AddSeconds(-10), endOfDay, pbSurface.Handle, 0);
                         }
                         break;
                     case OemDvrPlaybackFunction.ForwardPlayback:
@@ -320,8 +320,8 @@ namespace Company.Product.OemDvrMiniDriver
                                 // so forward playback carries on from the frame now shown instead
                                 // of the original request time.
                                 SDK_Device.GetCurrentTime(ref nowTime, ref startTime, ref endTime);
-                                DateTime ytd = new DateTime(selectedItem.StartTimeUtc.Year, selectedItem.StartTimeUtc.Month, selectedItem.StartTimeUtc.Day, 23, 59, 59);
-                                ret = SDK_Device.PlayBackStart(Convert.ToInt32(selectedItem.DvrCameras[0].CameraId), nowTime, ytd, surface.Handle, 0);
+                                DateTime endOfDay = new DateTime(selectedItem.StartTimeUtc.Year, selectedItem.StartTimeUtc.Month, selectedItem.StartTimeUtc.Day, 23, 59, 59);
+                                ret = SDK_Device.PlayBackStart(Convert.ToInt32(selectedItem.DvrCameras[0].CameraId), nowTime, endOfDay, surface.Handle, 0);
 
                                 // A failed restart resets the state to None, so the next Forward
                                 // tries a fresh start instead of resuming a stream that is not
@@ -335,8 +335,8 @@ namespace Company.Product.OemDvrMiniDriver
                         else if(lastControlType == OemDvrPlaybackFunction.BackwardPlayback)
                         {                            
                             SDK_Device.GetCurrentTime(ref nowTime, ref startTime, ref endTime);
-                            DateTime ytd = new DateTime(selectedItem.StartTimeUtc.Year, selectedItem.StartTimeUtc.Month, selectedItem.StartTimeUtc.Day, 23, 59, 59);
-                            ret = SDK_Device.PlayBackStart(Convert.ToInt32(selectedItem.DvrCameras[0].CameraId), nowTime, ytd, surface.Handle, 0);
+                            DateTime endOfDay = new DateTime(selectedItem.StartTimeUtc.Year, selectedItem.StartTimeUtc.Month, selectedItem.StartTimeUtc.Day, 23, 59, 59);
+                            ret = SDK_Device.PlayBackStart(Convert.ToInt32(selectedItem.DvrCameras[0].CameraId), nowTime, endOfDay, surface.Handle, 0);
 
                             if (!ret)
                             {
