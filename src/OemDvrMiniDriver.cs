@@ -141,7 +141,7 @@ namespace Company.Product.OemDvrMiniDriver
                     {
                         // The camera ID is the channel index as text. PlayFootage converts it back
                         // with Convert.ToInt32.
-                        cameras.AddRange(new OemDvrCamera[] { new OemDvrCamera(i.ToString(), sName) });
+                        cameras.Add(new OemDvrCamera(i.ToString(), sName));
                     }
 
                 }
